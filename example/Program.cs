@@ -8,7 +8,6 @@ using System.Threading;
 
 namespace Calrorel.Network.Example {
     public static class Program {
-        // Usage: example <sh|sg> <bucket> <file>...
         public static void Main(string[] args) {
             if (args.Length < 3 || (args[0] != "sh" && args[0] != "sg")) {
                 Console.Error.WriteLine("usage: example <sh|sg> <bucket> <file>...");
