@@ -23,10 +23,8 @@ namespace Calrorel.Network.Example {
                     done.Signal();
                 });
             }
-            // An unreadable file never calls back, so the wait is bounded.
+            // An empty file never calls back, so the wait is bounded.
             done.Wait(TimeSpan.FromSeconds(5));
-            // The uploader's worker thread keeps the process alive, so it is ended here.
-            Environment.Exit(0);
         }
     }
 }

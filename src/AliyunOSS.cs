@@ -57,9 +57,9 @@ namespace Calrorel.Network {
         public AliyunOSSUploader(string endpoint, string accessKeyId, string accessKeySecret) {
             _client = new OssClient(endpoint, accessKeyId, accessKeySecret);
 
-            // The worker loops forever and is a foreground thread, so each uploader started here
-            // keeps the process alive.
+            // The worker loops forever, so it is a background thread that lets the process exit.
             _taskMaintanceThread = new Thread(new ThreadStart(ProcessTaskFunc));
+            _taskMaintanceThread.IsBackground = true;
             _taskMaintanceThread.Start();
         }
 
@@ -68,11 +68,14 @@ namespace Calrorel.Network {
             string keyName,
             string uploadFileName,
             OnUploadFinishCallback callback = null) {
-            // A file that cannot be read is never queued and its callback is never called.
+            // A file that cannot be read is never queued; its callback is called with false at once.
             try {
                 byte[] data = File.ReadAllBytes(uploadFileName);
                 Upload(bucketName, keyName, data, callback);
             } catch (Exception e) {
+                if (callback != null) {
+                    callback.Invoke(false);
+                }
             }
         }
 
@@ -132,16 +135,19 @@ namespace Calrorel.Network {
             } catch (Exception e) {
                 success = false;
             } finally {
-                // The stream is closed and the event set in finally, so a failed upload still
-                // frees the worker for the next task.
-                _currentTask.dataStream.Close();
-                if (_currentTask.cb != null) {
-                    // The callback runs on whatever thread completes the asynchronous put, not on
-                    // the caller's thread.
-                    _currentTask.cb.Invoke(success);
+                // The stream is closed and the event set in finally, so a failed upload or a
+                // throwing callback still frees the worker for the next task.
+                try {
+                    _currentTask.dataStream.Close();
+                    if (_currentTask.cb != null) {
+                        // The callback runs on whatever thread completes the asynchronous put, not on
+                        // the caller's thread.
+                        _currentTask.cb.Invoke(success);
+                    }
+                } finally {
+                    _currentTask = null;
+                    AliyunOSSUploader._event.Set();
                 }
-                _currentTask = null;
-                AliyunOSSUploader._event.Set();
             }
         }
 

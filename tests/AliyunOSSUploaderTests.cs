@@ -3,6 +3,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
 using System.Threading;
 using Xunit;
 
@@ -54,6 +55,8 @@ namespace Calrorel.Network.Tests {
             Assert.Same(singapore, AliyunOSSUploaderUtility.get(AliyunOSSUploaderUtility.E_TYPE.E_TYPE_SG));
             Assert.NotSame(Shanghai, singapore);
             Assert.Null(AliyunOSSUploaderUtility.get((AliyunOSSUploaderUtility.E_TYPE)2));
+            FieldInfo worker = typeof(AliyunOSSUploader).GetField("_taskMaintanceThread", BindingFlags.NonPublic | BindingFlags.Instance);
+            Assert.True(((Thread)worker.GetValue(singapore)).IsBackground);
         }
 
         [Fact]
@@ -68,29 +71,32 @@ namespace Calrorel.Network.Tests {
         }
 
         [Fact]
-        public void UploadFileStoresItsBytes() {
+        public void UploadFileStoresItsBytesAndAnUnreadableFileCallsBackFalse() {
             string fileName = Path.GetTempFileName();
             File.WriteAllBytes(fileName, new byte[] { 1, 2, 3 });
+            Shanghai.Upload("bucket", "unreadable", Path.Combine(s_bucketFolder, "no-such-file"), Record("unreadable"));
             Shanghai.Upload("bucket", "file", fileName, Record("file"));
-            WaitFor("file:True");
+            WaitFor("unreadable:False", "file:True");
+            Assert.False(File.Exists(Path.Combine(s_bucketFolder, "unreadable")));
             Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(Path.Combine(s_bucketFolder, "file")));
         }
 
         [Fact]
-        public void FailedPutCallsBackFalseAndFreesTheWorker() {
+        public void FailedPutOrThrowingCallbackFreesTheWorker() {
+            Shanghai.Upload("bucket", "throws", new byte[] { 1 }, success => {
+                throw new InvalidOperationException();
+            });
             Shanghai.Upload("missing", "lost", new byte[] { 1 }, Record("lost"));
             Shanghai.Upload("bucket", "after-failure", new byte[] { 1 }, Record("after-failure"));
             WaitFor("lost:False", "after-failure:True");
         }
 
         [Fact]
-        public void InvalidTaskOrUnreadableFileGetsNoCallback() {
+        public void InvalidTaskGetsNoCallback() {
             Shanghai.Upload("bucket", "empty", new byte[0], Record("empty"));
             Shanghai.Upload("", "no-bucket", new byte[] { 1 }, Record("no-bucket"));
-            Shanghai.Upload("bucket", "unreadable", Path.Combine(s_bucketFolder, "no-such-file"), Record("unreadable"));
             Shanghai.Upload("bucket", "after-invalid", new byte[] { 1 }, Record("after-invalid"));
             WaitFor("after-invalid:True");
-            Assert.False(File.Exists(Path.Combine(s_bucketFolder, "unreadable")));
         }
     }
 }
