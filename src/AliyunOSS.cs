@@ -44,9 +44,9 @@ namespace Calrorel.Network {
     }
 
     public class AliyunOSSUploader {
-        private AliyunOSSUploader.Task _currentTask;
+        private Task _currentTask;
 
-        private Queue<AliyunOSSUploader.Task> _taskList = new Queue<Task>();
+        private Queue<Task> _taskList = new Queue<Task>();
 
         private Thread _taskMaintanceThread;
 
@@ -58,7 +58,7 @@ namespace Calrorel.Network {
             _client = new OssClient(endpoint, accessKeyId, accessKeySecret);
 
             // The worker loops forever, so it is a background thread that lets the process exit.
-            _taskMaintanceThread = new Thread(new ThreadStart(ProcessTaskFunc));
+            _taskMaintanceThread = new Thread(ProcessTaskFunc);
             _taskMaintanceThread.IsBackground = true;
             _taskMaintanceThread.Start();
         }
@@ -92,7 +92,7 @@ namespace Calrorel.Network {
                 // The event starts signalled and is set again only after a task finishes or is
                 // skipped, so at most one upload is in flight; the 10 ms timeout keeps the loop
                 // polling while an upload is pending.
-                if (AliyunOSSUploader._event.WaitOne(10)) {
+                if (_event.WaitOne(10)) {
                     // Count is read outside the lock; only this thread dequeues, so a nonzero
                     // count cannot drop to zero before the Dequeue.
                     if (_taskList.Count > 0) {
@@ -111,18 +111,18 @@ namespace Calrorel.Network {
                                 _currentTask.keyName,
                                 _currentTask.dataStream,
                                 options,
-                                new AsyncCallback(UploadCallback),
+                                UploadCallback,
                                 null);
                         } else {
                             // An invalid task (null or empty data, or empty bucket name) is
                             // dropped without invoking its callback.
                             _currentTask = null;
-                            AliyunOSSUploader._event.Set();
+                            _event.Set();
                         }
                     } else {
                         // With an empty queue the event is set again at once, so the next pass
                         // checks the queue after another wait instead of blocking forever.
-                        AliyunOSSUploader._event.Set();
+                        _event.Set();
                     }
                 }
             }
@@ -146,7 +146,7 @@ namespace Calrorel.Network {
                     }
                 } finally {
                     _currentTask = null;
-                    AliyunOSSUploader._event.Set();
+                    _event.Set();
                 }
             }
         }
