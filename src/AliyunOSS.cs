@@ -72,7 +72,7 @@ namespace Calrorel.Network {
             try {
                 byte[] data = File.ReadAllBytes(uploadFileName);
                 Upload(bucketName, keyName, data, callback);
-            } catch (Exception e) {
+            } catch (Exception) {
                 if (callback != null) {
                     callback.Invoke(false);
                 }
@@ -132,7 +132,7 @@ namespace Calrorel.Network {
             bool success = true;
             try {
                 _client.EndPutObject(ar);
-            } catch (Exception e) {
+            } catch (Exception) {
                 success = false;
             } finally {
                 // The stream is closed and the event set in finally, so a failed upload or a
