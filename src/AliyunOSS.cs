@@ -184,8 +184,8 @@ namespace Calrorel.Network {
                 }
             }
 
-            public Task(Stream ar, string bktName, string keyName, OnUploadFinishCallback callback = null) {
-                _dataStream = ar;
+            public Task(Stream stream, string bktName, string keyName, OnUploadFinishCallback callback = null) {
+                _dataStream = stream;
                 _bucketName = bktName;
                 _keyName = keyName;
                 _cb = callback;
